@@ -174,6 +174,8 @@ namespace EnemyReport
 
         public enum Enemy
         {
+            None,
+
             // Tier1
             ApexPredator = 1,
             Bella,
@@ -252,7 +254,7 @@ namespace EnemyReport
                 this.resourcePath = resource_path;
                 this.prefabName = prefab_name;
                 this.internalName = internal_name;
-                // An id with no matching member leaves enemy at 0, which names no member.
+                // An id with no matching member leaves enemy at None (0).
                 this.enemy = Enum.IsDefined(typeof(Enemy), id) ? (Enemy)id : default(Enemy);
             }
 

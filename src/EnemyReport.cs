@@ -923,6 +923,7 @@ namespace EnemyReport
             // resolve IDs against the new list. EnsureEnemyCatalog runs last; in a level its
             // result is used only from the next reset.
             SetStageEnemyCatalog(enemyCatalog ?? EnemyData.datas);
+            WriteDisplayedReportFiles(true, true, true, true);
             UpdateEnemyReportInfoText();
             ResetAutoReportLevel();
             // ResetReportStage must follow the catalog rebuild, because a host's stage snapshot is
@@ -1057,10 +1058,26 @@ namespace EnemyReport
             onEnemyReportEvent = new NetworkedEvent("EnemyReport", OnEnemyReportEvent);
             onReportRequestEvent = new NetworkedEvent("EnemyReportAuto", OnReportRequest);
             onAutoReportModeEvent = new NetworkedEvent("EnemyReportMode", OnAutoReportModeEvent);
+            EscapeMenuButton.Register();
         }
 
         void WriteDisplayedReportFiles(bool is_stage, bool is_tier1, bool is_tier2, bool is_tier3)
         {
+            // The files hold what the HUD shows, so that other tools can read the report.
+            string folder = Path.Combine(Paths.ConfigPath, "EnemyReport");
+            Directory.CreateDirectory(folder);
+            bool[] is_tiers = { is_tier1, is_tier2, is_tier3 };
+            for (int tier = 1; tier <= 3; tier++)
+            {
+                if (!is_tiers[tier - 1]) continue;
+                StringBuilder sb = new();
+                foreach (EnemyData.Data data in stageEnemyList)
+                {
+                    if (data.tier == tier) sb.AppendLine($"{data.englishName} : {enemyCountTable[data.id].reportCount}");
+                }
+                File.WriteAllText(Path.Combine(folder, $"Tier{tier}.txt"), sb.ToString());
+            }
+            if (is_stage) File.WriteAllText(Path.Combine(folder, "Stage.txt"), (RunManager.instance.levelsCompleted + 1).ToString());
         }
 
         void Update()
@@ -2010,7 +2027,11 @@ namespace EnemyReport
         }
         void Unpatch()
         {
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
+        }
+        void OnDestroy()
+        {
+            Unpatch();
         }
 
         void OnEnemyReportEvent(EventData data)
