@@ -397,7 +397,7 @@ public static class StandInGame
         GameObject level = new("Level", typeof(GameDirector), typeof(EnemyDirector), typeof(LevelGenerator), typeof(PhotonView), typeof(StatsManager), typeof(MenuManager), typeof(TruckScreenText), typeof(PlayerController));
         foreach (EnemySetup setup in setups)
         {
-            EnemyParent.Difficulty difficulty = setup.spawnObjects[0].Prefab.GetComponent<EnemyParent>().difficulty;
+            EnemyParent.Difficulty difficulty = setup.spawnObjects[0].Prefab?.GetComponent<EnemyParent>()?.difficulty ?? EnemyParent.Difficulty.Difficulty1;
             (difficulty == EnemyParent.Difficulty.Difficulty1 ? EnemyDirector.instance.enemiesDifficulty1 : difficulty == EnemyParent.Difficulty.Difficulty2 ? EnemyDirector.instance.enemiesDifficulty2 : EnemyDirector.instance.enemiesDifficulty3).Add(setup);
         }
         LevelGenerator.Instance.PhotonView = level.GetComponent<PhotonView>();

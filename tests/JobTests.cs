@@ -23,6 +23,10 @@ public class JobTests : World
         byte[] codes = PhotonNetwork.LocalPlayer.CustomProperties.Values.OfType<byte[]>().Single();
         Assert.Equal(3, codes.Distinct().Count());
         Assert.All(codes, code => Assert.InRange(code, 3, 199));
+        UnityEngine.Object.Destroy(plugin.gameObject);
+        EngineLoop.Step();
+        Load(RunManager.LevelKind.Level, 1);
+        Assert.Equal("", Screen());
     }
 
     [Fact]
@@ -94,6 +98,7 @@ public class JobTests : World
         Assert.StartsWith("Popup: <color=white>Strength: <color=#808080>Impossible</color></color>\nPopup: <color=#00FFFF>[T1] Apex Predator</color> (<color=#808080>Impossible</color>)", screen.Substring(screen.IndexOf("Popup: <color=white>")));
         Assert.Contains("Popup: <color=white>Strength: <color=orange>4</color></color>\nPopup: <color=#00FFFF>[T1] Birthday Boy</color> (<color=orange>4</color>)", screen);
         Assert.Contains("Popup: <color=yellow>[T2] Bowtie</color> (<color=#808080>7</color>)", screen);
+        Assert.Equal(6, screen.Split('\n').Count(line => line.Contains("Strength: ")));
     }
 
     [Fact]

@@ -119,6 +119,12 @@ public abstract class World : IDisposable
 
     protected string[] Reports => sent.Select(e => e.content).OfType<string>().ToArray();
 
+    /// <summary>The highest count that the host confirmed for this enemy, in the given mode; 0 if none.</summary>
+    protected int Confirmed(int enemy_id, bool auto = true) => Reports
+        .Where(json => json.Contains($"\"enemyId\":{enemy_id},") && json.Contains($"\"isAutoReport\":{(auto ? "true" : "false")}"))
+        .Select(json => int.Parse(System.Text.RegularExpressions.Regex.Match(json, "\"confirmedCount\":(\\d+)").Groups[1].Value))
+        .DefaultIfEmpty(0).Max();
+
     protected object[] Snapshot => sent.Select(e => e.content).OfType<object[]>().LastOrDefault();
 
     /// <summary>The host's stage token, from the snapshot that it sends to actor 2.</summary>
