@@ -79,6 +79,7 @@ public class JobTests : World
         Open();
         string[] rows = StandInGame.Screen().Where(line => line.Contains("[icon")).ToArray();
         Assert.Equal(new[] { "Popup: [icon 1x1] [T1] Gnome", "Popup: [icon 1x1] [T2] Animal", "Popup: [icon 1x1] [T2] Slime", "Popup: [icon 1x1] [T3] Huntsman" }, rows);
+        Assert.DoesNotContain("Resource not found", log.ToString());
         Assert.Contains("Popup: AUTO REPORT\nPopup: ON", Screen());
         Assert.DoesNotContain("+1", Screen());
         Assert.True(Click("AUTO REPORT"));
@@ -122,6 +123,7 @@ public class JobTests : World
         Open();
         Assert.True(Click("Gnome +1"));
         Assert.Contains("HUD: <color=#00FFFF>[Gnome]</color> reported!", Screen());
+        Assert.Contains("HUD: [icon 1x1]", Screen());
         Assert.Contains("Popup: <color=orange>1</color>", Screen());
         Assert.Contains("Gnome : 1", Hud());
         Assert.True(Click("Gnome -1"));
