@@ -54,7 +54,7 @@ for (string line; (line = Console.ReadLine()) != null;)
             case "die": PlayerAvatar.instance.playerHealth.health = 0; PlayerAvatar.instance.deadSet = true; break;
             case "room": StandInGame.JoinRoom(words[1] == "host", words.Skip(2).ToArray()); break;
             case "recv":
-                byte[] codes = PhotonNetwork.LocalPlayer.CustomProperties.Values.OfType<byte[]>().First();
+                byte[] codes = PhotonNetwork.LocalPlayer?.CustomProperties.Values.OfType<byte[]>().FirstOrDefault() ?? throw new InvalidOperationException("no room, or no event codes published yet");
                 PhotonNetwork.DeliverEvent(new EventData { Code = codes[Array.IndexOf(events, words[2])], Sender = (int)Number(1), CustomData = Parse(string.Join(' ', words.Skip(3))) });
                 break;
             case "screen": foreach (string shown in StandInGame.Screen()) Console.WriteLine("  " + shown); break;
