@@ -211,7 +211,6 @@ namespace BepInEx.Logging
         public ManualLogSource(string name) => SourceName = name;
         public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
     }

@@ -474,12 +474,13 @@ public static class StandInGame
             if (shown.GetComponent<TextMeshProUGUI>() is { } label && label.enabled && label.color.a > 0 && !string.IsNullOrWhiteSpace(label.text))
                 lines.Add($"{Owner(shown.transform)}: {label.text.Replace("\n", " | ").TrimEnd(' ', '|')}");
             if (shown.GetComponent<Image>() is { } image && image.enabled && image.color.a > 0 && image.sprite != null)
-                lines.Add($"{Owner(shown.transform)}: [icon {image.sprite.texture.width}x{image.sprite.texture.height}] {Plain(Label(shown.transform))}");
+                lines.Add($"{Owner(shown.transform)}: [icon {image.sprite.texture.width}x{image.sprite.texture.height}] {Plain(Label(shown.transform.parent))}");
         }
         return lines;
     }
 
-    static string Label(Transform transform) => transform.parent?.GetChild(0).GetComponent<TextMeshProUGUI>()?.text;
+    // An element's label is its first child's text.
+    static string Label(Transform element) => element != null && element.childCount > 0 ? element.GetChild(0).GetComponent<TextMeshProUGUI>()?.text : null;
 
     /// <summary>
     /// Clicks an active button or toggle: by its label ("Strength", "AUTO REPORT"), or by its label
@@ -489,8 +490,8 @@ public static class StandInGame
     {
         foreach (GameObject shown in EngineLoop.objects.Where(Shown).ToList())
         {
-            string label = Plain(shown.transform.childCount > 0 ? shown.transform.GetChild(0).GetComponent<TextMeshProUGUI>()?.text : null).Trim();
-            if (label.Length == 0 || !(text == label || text.EndsWith(" " + label) && Plain(Label(shown.transform)).Contains(text.Substring(0, text.Length - label.Length - 1)))) continue;
+            string label = Plain(Label(shown.transform)).Trim();
+            if (label.Length == 0 || !(text == label || text.EndsWith(" " + label) && Plain(Label(shown.transform.parent)).Contains(text.Substring(0, text.Length - label.Length - 1)))) continue;
             if (shown.GetComponent<REPOToggle>() is { } toggle)
             {
                 toggle.SetState(!toggle.state, true);

@@ -51,8 +51,9 @@ namespace UnityEngine
                 for (Type type = made.GetType(); type != typeof(Object); type = type.BaseType)
                     foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (field.GetValue(made) is Object target && copies.TryGetValue(target, out Object mapped)) field.SetValue(made, mapped);
-                        else if (field.GetValue(made) is Object[] array && array.GetType().GetElementType() is Type element)
+                        object value = field.GetValue(made);
+                        if (value is Object target && copies.TryGetValue(target, out Object mapped)) field.SetValue(made, mapped);
+                        else if (value is Object[] array && array.GetType().GetElementType() is Type element)
                         {
                             Array mapped_array = Array.CreateInstance(element, array.Length);
                             for (int i = 0; i < array.Length; i++) mapped_array.SetValue(array[i] is not null && copies.TryGetValue(array[i], out Object item) ? item : array[i], i);
@@ -389,7 +390,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine($"[Info   : Unity Log] {message}");
         public static void LogError(object message) => Console.WriteLine($"[Error  : Unity Log] {message}");
         public static void LogException(Exception exception) => LogError($"{exception.GetType().Name}: {exception.Message}");
     }
@@ -417,7 +417,6 @@ namespace UnityEngine
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public override string ToString() => $"({x:0.0}, {y:0.0}, {z:0.0})";
     }
 
     public struct Color
