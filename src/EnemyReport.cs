@@ -1094,8 +1094,8 @@ namespace EnemyReport
                 LevelUI.instance.transformOffset.localPosition = new Vector3(levelUIPosition.Value.x - 40.4f, levelUIPosition.Value.y - 33.3f, levelUIPosition.Value.z);
             }
 
-            // A dead local player cannot open the popup, and any open popup is closed.
-            if (SemiFunc.PlayerAvatarLocal().playerHealth.health > 0)
+            // A dead or absent local player (main menu, loading) cannot open the popup, and any open popup is closed.
+            if (SemiFunc.PlayerAvatarLocal()?.playerHealth.health > 0)
             {
                 if (enemyReportPopup == null || !isOpen)
                 {
@@ -1124,7 +1124,7 @@ namespace EnemyReport
 
             // The title, description and info list are shown only while the map is open. They are
             // changed only when the map state changes.
-            if (isMapActive != Map.Instance.Active)
+            if (Map.Instance != null && isMapActive != Map.Instance.Active)
             {
                 isMapActive = Map.Instance.Active;
 

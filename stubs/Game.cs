@@ -340,6 +340,9 @@ public static class StandInGame
         // Prefabs are assets: they sit under an inactive root that outlives scenes, so they never run.
         assets = new GameObject("Assets") { hideFlags = HideFlags.DontSave };
         assets.SetActive(false);
+        // A new game starts in the main menu: no player and no map yet.
+        PlayerAvatar.instance = null;
+        Map.Instance = null;
         new GameObject("Run Manager", typeof(RunManager), typeof(GameManager)).hideFlags = HideFlags.DontSave;
     }
 

@@ -48,6 +48,8 @@ public class JobTests : World
     [Fact]
     public void Popup_opens_and_closes_by_key_escape_menu_and_death_only_in_a_run()
     {
+        Open();
+        Assert.DoesNotContain("Exception", log.ToString());
         Stage();
         MenuManager.instance.OpenEscapeMenu();
         Open();
