@@ -578,7 +578,7 @@ namespace EnemyReport
             // the echoed ready token. [1] has 5 ints per enemy: id, tier, strength, manual count,
             // auto count. [2] has 4 strings per enemy: name, resource path, prefab name, internal
             // name. [3] holds view ID and spawn time pairs.
-            object[] snapshot = { new[] { REPORT_PROTOCOL_VERSION, reportStageToken.Value, autoReportModeRevision, autoReportMode ? 1 : 0, ready_token }, new int[stageEnemyList.Count * 5], new string[stageEnemyList.Count * 4], new int[reportedAutoReportSpawns.Count * 2] };
+            object[] snapshot = { new[] { REPORT_PROTOCOL_VERSION, reportStageToken.Value, autoReportModeRevision, autoReportMode ? 1 : 0, ready_token }, new int[stageEnemyList.Count * STAGE_ENEMY_VALUES], new string[stageEnemyList.Count * STAGE_ENEMY_NAMES], new int[reportedAutoReportSpawns.Count * 2] };
             int[] enemies = snapshot[1] as int[];
             string[] strings = snapshot[2] as string[];
             int[] targets = snapshot[3] as int[];
@@ -662,10 +662,10 @@ namespace EnemyReport
             // The cast to uint rejects negative mode values along with values above 1. The ready
             // token must match this client's own request. The counts of enemy rows and string rows
             // must match, and target pairs must be complete.
-            if (reportStageToken is not null || snapshot.Length != 4 || !(snapshot[0] is int[] view) || view.Length != 5 || view[0] != REPORT_PROTOCOL_VERSION || view[2] < 0 || ((uint)view[3]) > 1 || view[4] != reportStageReadyToken || !(snapshot[1] is int[] enemies) || enemies.Length == 0 || enemies.Length % 5 != 0 || !(snapshot[2] is string[] strings) || strings.Length % 4 != 0 || strings.Length / 4 != enemies.Length / 5 || !(snapshot[3] is int[] targets) || targets.Length % 2 != 0) return;
-            List<EnemyData.Data> stage_enemies = new(enemies.Length / 5);
+            if (reportStageToken is not null || snapshot.Length != 4 || !(snapshot[0] is int[] view) || view.Length != 5 || view[0] != REPORT_PROTOCOL_VERSION || view[2] < 0 || ((uint)view[3]) > 1 || view[4] != reportStageReadyToken || !(snapshot[1] is int[] enemies) || enemies.Length == 0 || enemies.Length % STAGE_ENEMY_VALUES != 0 || !(snapshot[2] is string[] strings) || strings.Length % STAGE_ENEMY_NAMES != 0 || strings.Length / STAGE_ENEMY_NAMES != enemies.Length / STAGE_ENEMY_VALUES || !(snapshot[3] is int[] targets) || targets.Length % 2 != 0) return;
+            List<EnemyData.Data> stage_enemies = new(enemies.Length / STAGE_ENEMY_VALUES);
             HashSet<int> ids = new();
-            for (int enemy_index = 0, text_index = 0; enemy_index < enemies.Length; enemy_index += 5, text_index += 4)
+            for (int enemy_index = 0, text_index = 0; enemy_index < enemies.Length; enemy_index += STAGE_ENEMY_VALUES, text_index += STAGE_ENEMY_NAMES)
             {
                 int id = enemies[enemy_index], tier = enemies[enemy_index + 1], strength = enemies[enemy_index + 2];
                 string english = strings[text_index];
@@ -676,7 +676,7 @@ namespace EnemyReport
             // The catalog is rebuilt before counts are applied, because SetStageEnemyCatalog
             // recreates enemyCountTable and would wipe them.
             SetStageEnemyCatalog(stage_enemies);
-            for (int enemy_index = 0; enemy_index < enemies.Length; enemy_index += 5)
+            for (int enemy_index = 0; enemy_index < enemies.Length; enemy_index += STAGE_ENEMY_VALUES)
             {
                 EnemyReportInfo info = enemyCountTable[enemies[enemy_index]];
                 // Counts from the host are clamped to 0..99 rather than rejected.
@@ -804,7 +804,7 @@ namespace EnemyReport
         private readonly Dictionary<string, int> stageUniquePrefabIds = new(StringComparer.Ordinal);
         private readonly Dictionary<string, EnemyData.Data> loadedEnemyPrefabs = new(StringComparer.Ordinal);
         private readonly HashSet<string> nonEnemyPrefabs = new(StringComparer.Ordinal);
-        private int nextExtraEnemyId = 3001;
+        private int nextExtraEnemyId = FIRST_EXTRA_ENEMY_ID;
         KeyCode enemyReportKeyCode = KeyCode.R;
         ConfigEntry<string> enemyReportKeyCodeName;
         ConfigEntry<float> noticeFadeBeginTime, noticeFadeEndTime, noticeWaitTime, noticeWaitLoopTime;
