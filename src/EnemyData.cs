@@ -23,8 +23,7 @@ namespace EnemyReport
             // Built from the enum member name, for example Gnome gives
             // "EnemyReport.Resources.Tier1_Gnome.png", so renaming a member changes the resource
             // it looks for.
-            string enemy_name = string.Format("EnemyReport.Resources.{0}_{1}.png", tier_name, _this.ToString());
-            return enemy_name;
+            return string.Format("EnemyReport.Resources.{0}_{1}.png", tier_name, _this.ToString());
         }
 
         /// <summary>
@@ -222,7 +221,7 @@ namespace EnemyReport
         /// </summary>
         public class Data
         {
-            public Enemy enemy { get; private set; } = Enemy.Animal;
+            public Enemy enemy { get; private set; }
             public int id { get; }
             public int tier { get; }
             public int strength { get; private set; }

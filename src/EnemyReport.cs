@@ -30,7 +30,6 @@ namespace EnemyReport
 {
     [BepInPlugin("pellatro.EnemyReport", "EnemyReport", "1.6.1")]
     [BepInDependency("REPOLib", BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("REPOLib", BepInDependency.DependencyFlags.HardDependency)]
     internal sealed class EnemyReport : BaseUnityPlugin
     {
         /// <summary>
@@ -388,11 +387,11 @@ namespace EnemyReport
             if (onScreen != null && onScreenPoints?.GetValue(onScreen) is Transform[] points && points.Length > 0)
             {
                 foreach (Transform point in points)
-                    if (point != null && IsAutoReportPointVisible(point.position, cameraPosition, (int)enemy.VisionMask, maxDistance, paddingWidth, paddingHeight)) return true;
+                    if (point != null && IsAutoReportPointVisible(point.position, cameraPosition, enemy.VisionMask, maxDistance, paddingWidth, paddingHeight)) return true;
                 return false;
             }
             Transform center = enemy.CenterTransform != null ? enemy.CenterTransform : enemy.transform;
-            return IsAutoReportPointVisible(center.position, cameraPosition, (int)enemy.VisionMask, maxDistance, paddingWidth, paddingHeight);
+            return IsAutoReportPointVisible(center.position, cameraPosition, enemy.VisionMask, maxDistance, paddingWidth, paddingHeight);
         }
         static bool IsAutoReportPointVisible(Vector3 point, Vector3 cameraPosition, int mask, float maxDistance, float paddingWidth, float paddingHeight)
         {
@@ -847,7 +846,7 @@ namespace EnemyReport
         public void ResetEnemyReportInfo()
         {
             tab = Tab.None;
-            float append_wide_x = 199.5f + 0;
+            float append_wide_x = 199.5f;
             float append_wide_y = 30f;
             if (txt_EnemyReportTitle == null)
             {
@@ -1266,14 +1265,12 @@ namespace EnemyReport
                     DummyButton_.rectTransform.anchoredPosition = new Vector2(-18f + DummyButton_.rectTransform.anchoredPosition.x - 21.94f, DummyButton_.rectTransform.anchoredPosition.y + 4.8f);
                 }
 
-                int enemyIndex_ = enemyIndex;
-
                 var plusButton = MenuAPI.CreateREPOButton("+1", () =>
                 {
                     RequestManualReport(data.id, add: true);
                 }, enemyButton.transform);
                 // The pitch falls by 0.06 per row. Example: row 5 → 2.06 − 0.3 = 1.76.
-                plusButton.menuButton.buttonPitch = BASE_PITCH + (ADD_PITCH * enemyIndex_);
+                plusButton.menuButton.buttonPitch = BASE_PITCH + (ADD_PITCH * enemyIndex);
                 plusButton.transform.localPosition = new Vector3(plusButton.transform.localPosition.x + 145, plusButton.transform.localPosition.y);
 
                 var minusButton = MenuAPI.CreateREPOButton("-1", () =>
@@ -1281,7 +1278,7 @@ namespace EnemyReport
                     RequestManualReport(data.id, add: false);
                 }, enemyButton.transform);
                 minusButton.transform.localPosition = new Vector3(minusButton.transform.localPosition.x + 185, minusButton.transform.localPosition.y);
-                minusButton.menuButton.buttonPitch = BASE_PITCH + (ADD_PITCH * enemyIndex_);
+                minusButton.menuButton.buttonPitch = BASE_PITCH + (ADD_PITCH * enemyIndex);
 
                 // The count label and buttons are stored on the info entry so that confirmed
                 // reports can update them. ClearScrollElements clears these references when the
@@ -1322,8 +1319,7 @@ namespace EnemyReport
                 data.strengthLabelTMP = enemyButton.labelTMP;
                 enemyButton.rectTransform.anchoredPosition = new Vector2(enemyButton.rectTransform.anchoredPosition.x + 21.38f + 2.78f + 3.18f, enemyButton.rectTransform.anchoredPosition.y);
 
-                int strengthIndex_ = strengthIndex;
-                enemyButton.menuButton.buttonPitch = BASE_PITCH + (ADD_PITCH * strengthIndex_);
+                enemyButton.menuButton.buttonPitch = BASE_PITCH + (ADD_PITCH * strengthIndex);
 
                 var DummyButton_ = Instantiate(enemyButton.gameObject, enemyButton.rectTransform).GetComponent<REPOButton>();
                 {
