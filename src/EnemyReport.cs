@@ -566,8 +566,8 @@ namespace EnemyReport
                 // sent therefore gives the mode the client saw. The request applies only if that
                 // mode was manual. Example: host in auto at revision 3, client sent 2 → odd
                 // difference → client saw manual → applied.
-                bool requestOrderedAfterCurrent = autoReportMode ^ (((autoReportModeRevision - values[4]) & 1) != 0);
-                if (!requestOrderedAfterCurrent) ConfirmManualReport(values[3], player, data.Sender);
+                bool client_saw_auto = autoReportMode ^ (((autoReportModeRevision - values[4]) & 1) != 0);
+                if (!client_saw_auto) ConfirmManualReport(values[3], player, data.Sender);
             }
             else if (values[1] == (int)ReportRequest.Auto && values.Length == 6) OnAutoReportRequest(values[3], values[4], values[5], player, data.Sender);
         }
@@ -840,8 +840,8 @@ namespace EnemyReport
         REPOButton btn_Report, btn_Strength, btn_Spawn;
         RectTransform levelUITransform;
         Vector3? levelUIPosition = null;
-        float? reportBackupPosition = null, reportBackupPosition2 = null;
-        float? strengthBackupPosition = null, strengthBackupPosition2 = null;
+        float? reportBackupPosition = null, reportHandleBackupPosition = null;
+        float? strengthBackupPosition = null, strengthHandleBackupPosition = null;
         Vector3? spawnMenuScrollBoxPosition = null;
         public void ResetEnemyReportInfo()
         {
@@ -1248,9 +1248,9 @@ namespace EnemyReport
 
                 // The clone of the row object serves as the icon. The original's button components
                 // were destroyed above, but that only takes effect at the end of the frame.
-                var DummyButton_ = Instantiate(enemyButton.gameObject, enemyButton.rectTransform).GetComponent<REPOButton>();
+                var icon_button = Instantiate(enemyButton.gameObject, enemyButton.rectTransform).GetComponent<REPOButton>();
                 {
-                    var texts = DummyButton_.GetComponentsInChildren<TextMeshProUGUI>();
+                    var texts = icon_button.GetComponentsInChildren<TextMeshProUGUI>();
                     if (texts != null)
                     {
                         for (int i = 0; i < texts.Length; i++)
@@ -1258,11 +1258,11 @@ namespace EnemyReport
                             texts[i].SetText("");
                         }
                     }
-                    DummyButton_.rectTransform.sizeDelta = new Vector2(enemyButton.rectTransform.sizeDelta.y * 0.75f, enemyButton.rectTransform.sizeDelta.y * 0.75f);
-                    DummyButton_.button.image.color = Color.white;
-                    DummyButton_.button.image.raycastTarget = false;
-                    DummyButton_.button.image.sprite = LoadEnemyIcon(data);
-                    DummyButton_.rectTransform.anchoredPosition = new Vector2(-18f + DummyButton_.rectTransform.anchoredPosition.x - 21.94f, DummyButton_.rectTransform.anchoredPosition.y + 4.8f);
+                    icon_button.rectTransform.sizeDelta = new Vector2(enemyButton.rectTransform.sizeDelta.y * 0.75f, enemyButton.rectTransform.sizeDelta.y * 0.75f);
+                    icon_button.button.image.color = Color.white;
+                    icon_button.button.image.raycastTarget = false;
+                    icon_button.button.image.sprite = LoadEnemyIcon(data);
+                    icon_button.rectTransform.anchoredPosition = new Vector2(-18f + icon_button.rectTransform.anchoredPosition.x - 21.94f, icon_button.rectTransform.anchoredPosition.y + 4.8f);
                 }
 
                 var plusButton = MenuAPI.CreateREPOButton("+1", () =>
@@ -1321,9 +1321,9 @@ namespace EnemyReport
 
                 enemyButton.menuButton.buttonPitch = BASE_PITCH + (ADD_PITCH * strengthIndex);
 
-                var DummyButton_ = Instantiate(enemyButton.gameObject, enemyButton.rectTransform).GetComponent<REPOButton>();
+                var icon_button = Instantiate(enemyButton.gameObject, enemyButton.rectTransform).GetComponent<REPOButton>();
                 {
-                    var texts = DummyButton_.GetComponentsInChildren<TextMeshProUGUI>();
+                    var texts = icon_button.GetComponentsInChildren<TextMeshProUGUI>();
                     if (texts != null)
                     {
                         for (int i = 0; i < texts.Length; i++)
@@ -1331,16 +1331,16 @@ namespace EnemyReport
                             texts[i].SetText("");
                         }
                     }
-                    DummyButton_.rectTransform.sizeDelta = new Vector2(enemyButton.rectTransform.sizeDelta.y * 0.75f, enemyButton.rectTransform.sizeDelta.y * 0.75f);
-                    DummyButton_.button.image.color = Color.white;
-                    DummyButton_.button.image.raycastTarget = false;
-                    DummyButton_.button.image.sprite = LoadEnemyIcon(data);
-                    DummyButton_.rectTransform.anchoredPosition = new Vector2(-18f + DummyButton_.rectTransform.anchoredPosition.x - 21.94f - 9.76f - 9.76f, DummyButton_.rectTransform.anchoredPosition.y + 4.8f);
+                    icon_button.rectTransform.sizeDelta = new Vector2(enemyButton.rectTransform.sizeDelta.y * 0.75f, enemyButton.rectTransform.sizeDelta.y * 0.75f);
+                    icon_button.button.image.color = Color.white;
+                    icon_button.button.image.raycastTarget = false;
+                    icon_button.button.image.sprite = LoadEnemyIcon(data);
+                    icon_button.rectTransform.anchoredPosition = new Vector2(-18f + icon_button.rectTransform.anchoredPosition.x - 21.94f - 9.76f - 9.76f, icon_button.rectTransform.anchoredPosition.y + 4.8f);
                 }
 
-                var oldButton = DummyButton_.GetComponent<MenuButton>();
+                var oldButton = icon_button.GetComponent<MenuButton>();
                 Destroy(oldButton);
-                Destroy(DummyButton_);
+                Destroy(icon_button);
 
                 strengthIndex++;
                 return enemyButton.rectTransform;
@@ -1621,11 +1621,11 @@ namespace EnemyReport
             {
                 case Tab.Report:
                     reportBackupPosition = t_Scroller.localPosition.y;
-                    reportBackupPosition2 = t_Handle.localPosition.y;
+                    reportHandleBackupPosition = t_Handle.localPosition.y;
                     break;
                 case Tab.Strength:
                     strengthBackupPosition = t_Scroller.localPosition.y;
-                    strengthBackupPosition2 = t_Handle.localPosition.y;
+                    strengthHandleBackupPosition = t_Handle.localPosition.y;
                     break;
             }
 
@@ -1647,10 +1647,10 @@ namespace EnemyReport
                     yield return null;
                     yield return null;
                     if (this.tab != tab) yield break;
-                    if (reportBackupPosition.HasValue && reportBackupPosition2.HasValue)
+                    if (reportBackupPosition.HasValue && reportHandleBackupPosition.HasValue)
                     {
                         t_Scroller.localPosition = new Vector3(t_Scroller.localPosition.x, reportBackupPosition.Value, t_Scroller.localPosition.z);
-                        t_Handle.localPosition = new Vector3(t_Handle.localPosition.x, reportBackupPosition2.Value, t_Handle.localPosition.z);
+                        t_Handle.localPosition = new Vector3(t_Handle.localPosition.x, reportHandleBackupPosition.Value, t_Handle.localPosition.z);
                         enemyReportPopup.menuScrollBox.scrollHandle.transform.localPosition = t_Handle.localPosition;
                         // The scroll box's target position is set too, so it matches the restored
                         // handle position.
@@ -1663,10 +1663,10 @@ namespace EnemyReport
                     yield return null;
                     yield return null;
                     if (this.tab != tab) yield break;
-                    if (strengthBackupPosition.HasValue && strengthBackupPosition2.HasValue)
+                    if (strengthBackupPosition.HasValue && strengthHandleBackupPosition.HasValue)
                     {
                         t_Scroller.localPosition = new Vector3(t_Scroller.localPosition.x, strengthBackupPosition.Value, t_Scroller.localPosition.z);
-                        t_Handle.localPosition = new Vector3(t_Handle.localPosition.x, strengthBackupPosition2.Value, t_Handle.localPosition.z);
+                        t_Handle.localPosition = new Vector3(t_Handle.localPosition.x, strengthHandleBackupPosition.Value, t_Handle.localPosition.z);
                         enemyReportPopup.menuScrollBox.scrollHandle.transform.localPosition = t_Handle.localPosition;
                         REPOReflection.menuScrollBox_ScrollHandleTargetPosition.SetValue(enemyReportPopup.menuScrollBox, t_Handle.localPosition.y);
                     }
